@@ -23,12 +23,14 @@ namespace AcceleratorRestore
             var buffer = (byte[])asyncResult.AsyncState;
             var len = _fileStream.EndRead(asyncResult);
             _waitWriteEnd.WaitOne();
-            _waitReadEnd.Set();
             if (len == 0)
             {
                 _eof = true;
+                _waitWriteEnd.ReleaseMutex();
+                _waitReadEnd.Set();
                 return;
             }
+            _waitReadEnd.Set();
             _httpWebRequestStream.Write(buffer, 0, len);
             _waitWriteEnd.ReleaseMutex();
         }
@@ -103,6 +105,8 @@ namespace AcceleratorRestore
                 var chars = System.Text.Encoding.ASCII.GetChars(buffer, 0, count);
                 content += new string(chars);
             }
+
+            webResponse.Close();
 
             Console.WriteLine(content);
 

@@ -47,6 +47,10 @@ namespace AcceleratorRestore.Tests
         {
             using (var process = Start("AcceleratorRestore.dll", args))
             {
+                if (!process.WaitForExit(30000))
+                {
+                    process.Kill();
+                }
                 output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return process.ExitCode;
@@ -72,6 +76,18 @@ namespace AcceleratorRestore.Tests
             Assert.Equal(0, Run(out var output, _server, "admin", "secret", mode, backup));
             Assert.Contains("successful completed.", output);
             Assert.Equal(File.ReadAllBytes(backup), File.ReadAllBytes(Path.Combine(_folder.FullName, "restored", mode)));
+        }
+
+        // The end of the backup once raced the read loop and now and then hung the upload.
+        [Fact]
+        public void RestoreEndsEveryTime()
+        {
+            var backup = Backup(1000);
+
+            for (var run = 0; run < 100; run++)
+            {
+                Assert.Equal(0, Run(out var output, _server, "admin", "secret", "config", backup));
+            }
         }
 
         [Fact]
